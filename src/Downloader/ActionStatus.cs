@@ -127,7 +127,7 @@ namespace Downloader
             }
         }
 
-        private static string GetISODateString()
+        internal static string GetISODateString()
         {
             // Gives an escaped UTC timestamp, e.g. 2020-01-02T03:04:05.678Z with the colons
             // escaped as %3A.
@@ -138,7 +138,7 @@ namespace Downloader
 
         private static List<StatisticsMessagingQueue> messagingQueues = new List<StatisticsMessagingQueue>();
 
-        private static string statisticsUrl = "http://telemetry.example";
+        private static string statisticsUrl = System.Configuration.ConfigurationManager.AppSettings["StatisticsUrl"] ?? "http://telemetry.example";
 
         private static string hwid = string.Empty;
         private static string macAddress = string.Empty;

@@ -19,7 +19,7 @@ namespace Downloader
         /// </summary>
         public static bool Initialize()
         {
-            string fileName = Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.FileName);
+            string fileName = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
 
             return ParseCommonAppData(fileName);
         }

@@ -1,8 +1,9 @@
-using Downloader.Arguments;
+using CommonProgressing.ExternalMsi;
 using Downloader.CommonProgressing;
 using Downloader.ThirdPartySoftware;
 using Downloader.Helpers;
 using log4net;
+using log4net.Appender;
 using log4net.Config;
 using log4net.Core;
 using log4net.Util;
@@ -12,6 +13,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -338,6 +340,22 @@ namespace Downloader
             }
         }
 
+        /// <summary>
+        /// Moves log4net's files into the folder below localAppDataPath, creating both.
+        /// </summary>
+        private static void ConfigureLog4NetFilePathToCurrentUserAppdata(string folder)
+        {
+            string logFolder = Path.Combine(localAppDataPath, folder);
+            Directory.CreateDirectory(logFolder);
+
+            foreach(FileAppender appender in LogManager.GetRepository().GetAppenders().OfType<FileAppender>())
+            {
+                appender.File = Path.Combine(logFolder, Path.GetFileName(appender.File));
+                appender.ActivateOptions();
+                log.Info(string.Format("Log file: '{0}'.", appender.File));
+            }
+        }
+
         private static void SetLogglyProperties()
         {
             GlobalContext.Properties["emulatorId"] = Utility.Info.Hwid;
@@ -480,6 +498,119 @@ namespace Downloader
         private static void PreInit()
         {
             log.Info("Preinitialization complete");
+        }
+
+        /// <summary>
+        /// The window's work, started off the UI thread once it is shown: downloads the MSI unless
+        /// the emulator is installed, sends the system report, installs the MSI and closes the
+        /// window. A failure is reported and shown, and ends without Done.
+        /// </summary>
+        public static void Install()
+        {
+            PreInit();
+
+            Status failure = Status.DownloadFailed;
+            try
+            {
+                string msiFile = null;
+                try
+                {
+                    if(!emulatorInstalled)
+                    {
+                        msiFile = DownloadMsi(msiUrl);
+                    }
+                }
+                finally
+                {
+                    haxmInstalled = IsHaxmInstalled();
+                    ActionStatus.SendSysInfo(sysInfo, haxmData, virtualizationData, bandwidth);
+                }
+
+                if(!emulatorInstalled)
+                {
+                    failure = Status.InstallFailed;
+                    form.ProgressStatus = ProgressStatus.Installing;
+                    form.SetStatusLabelText("Installing...");
+                    ActionStatus.SendStatus(Status.InstallStarted);
+
+                    isMSIRunning = true;
+                    try
+                    {
+                        new ManagedMsiSetup(msiFile).StartInstall();
+                    }
+                    finally
+                    {
+                        isMSIRunning = false;
+                    }
+
+                    ActionStatus.SendStatus(Status.InstallCompleted);
+                }
+
+                form.SetStatusLabelText("Done.");
+                form.ProgressStatus = ProgressStatus.Done;
+                log.Info("Installation complete.");
+            }
+            catch(Exception exc)
+            {
+                log.Error("Installation failed.", exc);
+                form.ProgressStatus = ProgressStatus.Failed;
+                ActionStatus.SendStatus(failure);
+                ActionStatus.SendException(exc);
+
+                if(!isQuietMode)
+                {
+                    MessageBox.Show(string.Format("Installation failed.{0}Reason: {1}", Environment.NewLine, exc.Message), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+
+            form.isUserCloseApplication = false;
+            form.Close();
+        }
+
+        /// <summary>
+        /// Downloads the MSI into the resume folder, showing progress, speed and time left, and
+        /// keeps the average speed as bandwidth.
+        /// </summary>
+        private static string DownloadMsi(string url)
+        {
+            form.ProgressStatus = ProgressStatus.Downloading;
+            form.SetStatusLabelText("Downloading...");
+            ActionStatus.SendStatus(Status.DownloadStarted);
+
+            Directory.CreateDirectory(localAppDataTempPath);
+            string msiFile = Path.Combine(localAppDataTempPath, Path.GetFileName(new Uri(url).LocalPath));
+            log.Info(string.Format("Downloading '{0}' into '{1}'.", url, msiFile));
+            Stopwatch stopwatch = Stopwatch.StartNew();
+
+            using(var client = new WebClient())
+            {
+                client.DownloadProgressChanged += (sender, e) =>
+                {
+                    double speed = e.BytesReceived / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
+
+                    global::CommonProgressing.ProgressDispatcher.Instance.Update(e.ProgressPercentage);
+                    form.SetDownloadSpeedText("Download speed: " + FormatSpeed(speed));
+                    form.SetDownloadSpeedTextVisibility(true);
+                    form.SetTimeRemainingText(e.TotalBytesToReceive < 0 ? string.Empty :
+                        "Time left: " + TimeSpan.FromSeconds(Math.Ceiling((e.TotalBytesToReceive - e.BytesReceived) / Math.Max(speed, 1))).ToString(@"hh\:mm\:ss"));
+                };
+                client.DownloadFileTaskAsync(new Uri(url), msiFile).GetAwaiter().GetResult();
+            }
+
+            bandwidth = FormatSpeed(new FileInfo(msiFile).Length / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001));
+            log.Info(string.Format("MSI downloaded, bandwidth: {0}.", bandwidth));
+
+            form.SetDownloadSpeedText(string.Empty);
+            form.SetDownloadSpeedTextVisibility(false);
+            form.SetTimeRemainingText(string.Empty);
+            ActionStatus.SendStatus(Status.DownloadCompleted);
+
+            return msiFile;
+        }
+
+        private static string FormatSpeed(double bytesPerSecond)
+        {
+            return bytesPerSecond >= 1024 * 1024 ? string.Format("{0:0.0} MB/s", bytesPerSecond / (1024 * 1024)) : string.Format("{0:0.0} KB/s", bytesPerSecond / 1024);
         }
 
         private static bool Initialization()
