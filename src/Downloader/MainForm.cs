@@ -48,6 +48,9 @@ namespace Downloader
             Controls.AddRange(new Control[] { statusLabel, progressBar, downloadSpeedLabel, timeRemainingLabel });
 
             ProgressDispatcher.Instance.ProgressChanged += OnProgressChanged;
+
+            // Made here, so that calls from other threads are marshaled from the start.
+            CreateHandle();
         }
 
         public static void UIThreadException(object sender, ThreadExceptionEventArgs e)
@@ -108,9 +111,8 @@ namespace Downloader
 
         protected override void SetVisibleCore(bool value)
         {
-            if(Program.isQuietMode && !IsHandleCreated)
+            if(value && Program.isQuietMode)
             {
-                CreateHandle();
                 StartInstallation();
             }
 
