@@ -18,15 +18,7 @@ namespace Downloader.StatisticsMessaging
         {
             Add("fileType", fileType);
             AddEscaped("fileName", Path.GetFileName(filePath));
-            Add("hwid", hwid);
-            Add("installId", installId);
-            Add("macAddress", macAddress);
-            Add("ipAddress", ipAddress);
-            Add("sourceUrl", sourceUrl);
-            Add("virtualization", virtualization);
-            Add("platform", platform);
-            Add("version", version);
-            Add("emulatorType", emulatorType);
+            AddInstallation(hwid, installId, macAddress, ipAddress, sourceUrl, virtualization, platform, version, emulatorType);
 
             using(var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using(var reader = new StreamReader(stream))

@@ -25,6 +25,22 @@ namespace Downloader.StatisticsMessaging
             fields.Add(new KeyValuePair<string, string>(name, value?.ToString() ?? string.Empty));
         }
 
+        /// <summary>
+        /// The fields that tell which installation, on which machine, sends the message.
+        /// </summary>
+        protected void AddInstallation(string hwid, string installId, string macAddress, string ipAddress, string sourceUrl, bool virtualization, string platform, string version, string emulatorType)
+        {
+            Add("hwid", hwid);
+            Add("installId", installId);
+            Add("macAddress", macAddress);
+            Add("ipAddress", ipAddress);
+            Add("sourceUrl", sourceUrl);
+            Add("virtualization", virtualization);
+            Add("platform", platform);
+            Add("version", version);
+            Add("emulatorType", emulatorType);
+        }
+
         protected void AddEscaped(string name, string value)
         {
             Add(name, value == null ? null : Uri.EscapeDataString(value));
