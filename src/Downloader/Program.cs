@@ -581,12 +581,13 @@ namespace Downloader
             string msiFile = Path.Combine(localAppDataTempPath, Path.GetFileName(new Uri(url).LocalPath));
             log.Info(string.Format("Downloading '{0}' into '{1}'.", url, msiFile));
             Stopwatch stopwatch = Stopwatch.StartNew();
+            Func<long, double> bytesPerSecond = bytes => bytes / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
 
             using(var client = new WebClient())
             {
                 client.DownloadProgressChanged += (sender, e) =>
                 {
-                    double speed = e.BytesReceived / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001);
+                    double speed = bytesPerSecond(e.BytesReceived);
 
                     global::CommonProgressing.ProgressDispatcher.Instance.Update(e.ProgressPercentage);
                     form.SetDownloadSpeedText("Download speed: " + FormatSpeed(speed));
@@ -597,7 +598,7 @@ namespace Downloader
                 client.DownloadFileTaskAsync(new Uri(url), msiFile).GetAwaiter().GetResult();
             }
 
-            bandwidth = FormatSpeed(new FileInfo(msiFile).Length / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.001));
+            bandwidth = FormatSpeed(bytesPerSecond(new FileInfo(msiFile).Length));
             log.Info(string.Format("MSI downloaded, bandwidth: {0}.", bandwidth));
 
             form.SetDownloadSpeedText(string.Empty);
