@@ -23,13 +23,10 @@ namespace CommonProgressing
 
 			try
 			{
-				SecurityIdentifier id = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-				NTAccount acct = id.Translate(typeof(NTAccount)) as NTAccount;
-
 				IpcChannel serverChannel = new IpcChannel(new Hashtable()
 				{
 					["portName"] = string.Format("localhost:{0}", port),
-					["authorizedGroup"] = acct.ToString()
+					["authorizedGroup"] = WindowsIdentity.GetCurrent().Name
 				}, null, null);
 
 				ChannelServices.RegisterChannel(serverChannel, false);
