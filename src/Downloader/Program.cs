@@ -122,13 +122,16 @@ namespace Downloader
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
-                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"].ToString();
-                playstoreJsonUrl = ConfigurationManager.AppSettings["PlayStoreUrl"].ToString();
+                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"]?.ToString();
+                playstoreJsonUrl = ConfigurationManager.AppSettings["PlayStoreUrl"]?.ToString();
                 emulatorType = ConfigurationManager.AppSettings["EmulatorType"].ToString();
                 isCommonApp = bool.Parse(ConfigurationManager.AppSettings["CommonApp"].ToString());
                 defaultUrl = ConfigurationManager.AppSettings["DefaultUrl"] ?? string.Empty;
 
-                int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out retryCount);
+                if(int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out int configuredRetryCount))
+                {
+                    retryCount = configuredRetryCount;
+                }
 
                 silentMode = ConfigurationManager.AppSettings["SilentMode"];
                 silentModeArg = ConfigurationManager.AppSettings["SilentModeArg"];
@@ -393,6 +396,7 @@ namespace Downloader
                         log.Warn(string.Format("Detected that another instance has been set to {0} status. Now exiting from ViewOnly mode.", progressStatus));
                         form.isUserCloseApplication = false;
                         form?.Close();
+                        return;
                     }
 
                     string statusMessage = remoteProgressClient.GetStatusText();
@@ -811,7 +815,8 @@ namespace Downloader
             {
                 string msiUrl;
 
-                using(MemoryStream memoryStream = new MemoryStream((new WebClient()).DownloadData(string.Format("{0}?q={1}", url, new Random().Next().ToString()))))
+                using(WebClient client = new WebClient())
+                using(MemoryStream memoryStream = new MemoryStream(client.DownloadData(string.Format("{0}?q={1}", url, new Random().Next().ToString()))))
                 using(StreamReader reader = new StreamReader(memoryStream))
                 {
                     JObject jsonObject = JObject.Parse(reader.ReadToEnd());
@@ -882,7 +887,14 @@ namespace Downloader
                     if(isCommonApp && !string.IsNullOrEmpty(defaultUrl) && exc.Status == WebExceptionStatus.ProtocolError && typeof(T).Name == "ApplicationData")
                     {
                         jsonFile = Path.Combine(localAppDataPath, Path.GetFileName(defaultUrl));
-                        result = ReadApplicationData<T>(defaultUrl, jsonFile);
+                        try
+                        {
+                            result = ReadApplicationData<T>(defaultUrl, jsonFile);
+                        }
+                        catch(Exception defaultExc)
+                        {
+                            log.Error(string.Format("Failed to read default application data from: '{0}'", defaultUrl), defaultExc);
+                        }
                     }
                     else
                     {

@@ -95,7 +95,7 @@ namespace Downloader.Tests
         }
 
         [Fact]
-        public void CommonAppReadsDefaultUrlOnHttpErrorAndFillsMissingFieldsFromItsName()
+        public void CommonAppReadsDefaultUrlOnHttpErrorFillsMissingFieldsFromItsNameAndQuitsWhenItFails()
         {
             using(var server = new StandInServer())
             {
@@ -118,6 +118,10 @@ namespace Downloader.Tests
                 Assert.Equal("Game", data.AppName);
                 Assert.Equal("partner", data.ReferrerUrl);
                 Assert.Equal("http://localhost:18080/icon.png", data.IconUrl);
+
+                File.Delete(server.PathOf("data/default.json"));
+                Assert.Equal(0, server.RunQuiet(exe));
+                Assert.Contains("Failed to read application data of", Log(server));
             }
         }
 
