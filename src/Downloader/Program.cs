@@ -79,7 +79,7 @@ namespace Downloader
         private const int UpdateRemoteDownloaderStatusInterval = 500;
         private const int DownloaderQuitDelay = 8000;
 
-        public static global::CommonProgressing.CommonOpetations.RemoteDownloaderInfo.RemoteDownloaderInfoClient remoteProgressClient;
+        public static global::CommonProgressing.CommonOperations.RemoteDownloaderInfo.RemoteDownloaderInfoClient remoteProgressClient;
 
         public static string gameJsonUrl;
         public static string playstoreJsonUrl;
@@ -178,7 +178,7 @@ namespace Downloader
                     {
                         try
                         {
-                            remoteProgressClient = new global::CommonProgressing.CommonOpetations.RemoteDownloaderInfo.RemoteDownloaderInfoClient();
+                            remoteProgressClient = new global::CommonProgressing.CommonOperations.RemoteDownloaderInfo.RemoteDownloaderInfoClient();
                             remoteProgressClient.Connect(DownloaderStatePort);
 
                             if(!remoteProgressClient.IsQuiteMode())

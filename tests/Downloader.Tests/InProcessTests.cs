@@ -1,5 +1,5 @@
 using CommonProgressing;
-using CommonProgressing.CommonOpetations.RemoteDownloaderInfo;
+using CommonProgressing.CommonOperations.RemoteDownloaderInfo;
 using CommonProgressing.ExternalMsi;
 using Downloader.Helpers;
 using log4net.Appender;

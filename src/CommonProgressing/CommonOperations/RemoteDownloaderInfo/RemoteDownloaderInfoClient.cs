@@ -9,7 +9,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 
-namespace CommonProgressing.CommonOpetations.RemoteDownloaderInfo
+namespace CommonProgressing.CommonOperations.RemoteDownloaderInfo
 {
     /// <summary>
     /// Client side of the IPC link to another running downloader process; every query needs Connect
