@@ -66,9 +66,9 @@ namespace Downloader
                 return fileName;
             }
 
-            if (fileName[fileName.Length - 1] == ")"[0])
+            if (fileName[fileName.Length - 1] == ')')
             {
-                int lastOpenBraceCharIndex = fileName.LastIndexOf("("[0]);
+                int lastOpenBraceCharIndex = fileName.LastIndexOf('(');
 
                 if (lastOpenBraceCharIndex >= 0)
                 {
@@ -87,7 +87,7 @@ namespace Downloader
         private static string[] GetParametersFromFileName(string fileName)
         {
             var fnParametersSplitted = new StringBuilder(fileName);
-            var parameterSplitter = "_"[0];
+            var parameterSplitter = '_';
 
             var firstSplitterPoint = fileName.IndexOf(parameterSplitter);
             var secondSplitterPoint = fileName.LastIndexOf(parameterSplitter);
