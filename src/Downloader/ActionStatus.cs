@@ -73,8 +73,8 @@ namespace Downloader
             var statisticsQueue = new StatisticsQueue();
             statisticsQueue.Url = statisticsUrl;
             if(logglyQueue != null)
-                messagingQueues.Add(logglyQueue as StatisticsMessagingQueue);
-            messagingQueues.Add(statisticsQueue as StatisticsMessagingQueue);
+                messagingQueues.Add(logglyQueue);
+            messagingQueues.Add(statisticsQueue);
 
             // Source has to be set before Start so the first messages already carry it.
             messagingQueues.ForEach(x => x.Source = "Downloader");

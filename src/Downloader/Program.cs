@@ -122,8 +122,8 @@ namespace Downloader
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
-                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"]?.ToString();
-                playstoreJsonUrl = ConfigurationManager.AppSettings["PlayStoreUrl"]?.ToString();
+                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"];
+                playstoreJsonUrl = ConfigurationManager.AppSettings["PlayStoreUrl"];
                 emulatorType = ConfigurationManager.AppSettings["EmulatorType"].ToString();
                 isCommonApp = bool.Parse(ConfigurationManager.AppSettings["CommonApp"].ToString());
                 defaultUrl = ConfigurationManager.AppSettings["DefaultUrl"] ?? string.Empty;
@@ -741,7 +741,7 @@ namespace Downloader
                                 break;
                         }
 
-                        return (exitCode == 0) ? true : false;
+                        return exitCode == 0;
                     }
                     else
                     {
@@ -816,7 +816,7 @@ namespace Downloader
                 string msiUrl;
 
                 using(WebClient client = new WebClient())
-                using(MemoryStream memoryStream = new MemoryStream(client.DownloadData(string.Format("{0}?q={1}", url, new Random().Next().ToString()))))
+                using(MemoryStream memoryStream = new MemoryStream(client.DownloadData(string.Format("{0}?q={1}", url, new Random().Next()))))
                 using(StreamReader reader = new StreamReader(memoryStream))
                 {
                     JObject jsonObject = JObject.Parse(reader.ReadToEnd());
