@@ -83,8 +83,8 @@ namespace Downloader
 
         public static void Stop()
         {
-            // The fixed 8 second wait gives queued messages time to go out before the queues stop.
-            System.Threading.Thread.Sleep(8000);
+            // The quit delay gives queued messages time to go out before the queues stop.
+            System.Threading.Thread.Sleep(Program.DownloaderQuitDelay);
             messagingQueues.ForEach(x => x.Stop());
         }
 

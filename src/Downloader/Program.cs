@@ -77,7 +77,7 @@ namespace Downloader
 
         private const int DownloaderStatePort = 9090;
         private const int UpdateRemoteDownloaderStatusInterval = 500;
-        private const int DownloaderQuitDelay = 8000;
+        internal const int DownloaderQuitDelay = 8000;
 
         public static global::CommonProgressing.CommonOperations.RemoteDownloaderInfo.RemoteDownloaderInfoClient remoteProgressClient;
 
