@@ -48,14 +48,14 @@ namespace Downloader
         /// Call once: each call adds and starts another set of queues, so messages would be sent
         /// twice.
         /// </summary>
-        public static void Initialize(string instId, string downloaderVersion, string referrelUrl, bool virtualizationEnabled, string _hwid, string emuType, string packageName)
+        public static void Initialize(string instId, string downloaderVersion, string referrerUrl, bool virtualizationEnabled, string _hwid, string emuType, string packageName)
         {
             installId = instId;
             version = downloaderVersion;
             // Text values are URL-escaped once here; empty inputs leave the earlier value, which
             // starts as empty.
-            if (!string.IsNullOrEmpty(referrelUrl))
-                sourceUrl = Uri.EscapeDataString(referrelUrl);
+            if (!string.IsNullOrEmpty(referrerUrl))
+                sourceUrl = Uri.EscapeDataString(referrerUrl);
             virtualization = virtualizationEnabled;
             hwid = _hwid;
             if (!string.IsNullOrEmpty(emuType))
